@@ -1,0 +1,24 @@
+// STAND-IN for the Alritia service: starts it on 127.0.0.1 until Ctrl+C.
+//   dotnet run --project stubs/AlritiaService -- [--port 5080] [--keys k1,k2] [--no-credit-keys k3]
+//       [--manifest 002_AlritiaGamesStardew/alritia-manifest.json] [--balance 5]
+using AlritiaService;
+
+var settings = new ServiceSettings { Port = 5080, OwnKeys = new[] { "sk-local-test" } };
+for (var i = 0; i + 1 < args.Length; i += 2)
+{
+    var value = args[i + 1];
+    switch (args[i])
+    {
+        case "--port": settings.Port = int.Parse(value); break;
+        case "--keys": settings.OwnKeys = value.Split(',', StringSplitOptions.RemoveEmptyEntries); break;
+        case "--no-credit-keys": settings.KeysWithoutCredit = value.Split(',', StringSplitOptions.RemoveEmptyEntries); break;
+        case "--manifest": settings.ManifestFile = value; break;
+        case "--balance": settings.Balance = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture); break;
+        default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
+    }
+}
+await using var service = await Service.StartAsync(settings);
+Console.WriteLine("Alritia stand-in on " + service.Url + " (own keys: " + string.Join(", ", settings.OwnKeys)
+    + "; own-key endpoint " + service.Url + "/v1). Ctrl+C stops it.");
+await service.WaitForShutdownAsync();
+return 0;
