@@ -8,7 +8,6 @@ using StardewModdingAPI;
 using StardewModdingAPI.Events;
 using StardewValley;
 using StardewValley.Menus;
-using Alritia.Tools;
 
 namespace Alritia.Games.Stardew;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using Alritia.Game;
+using Alritia.Games;
 
 namespace Alritia.Games.Stardew;
 

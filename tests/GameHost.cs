@@ -1,0 +1,67 @@
+using System.Text.Json.Nodes;
+using AlritiaService;
+using StardewValley;
+
+namespace Tests;
+
+/// <summary>One game stand-in for the whole run (the game's state is static): the host with the mod
+/// in a Mods folder, its developer bridge on, the service stand-in beside it.</summary>
+static class Game
+{
+    static readonly List<string> Lines = new();
+    static readonly Lazy<Task> Started = new(() => Task.Run(Start));
+    public static Service Service { get; private set; } = null!;
+    public static Host Host { get; private set; } = null!;
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "alritia-game-" + Guid.NewGuid().ToString("N")[..8]);
+    public static readonly string ModFolder = Path.Combine(Root, "Mods", "AlritiaGamesStardew");
+    public static string Config => Path.Combine(ModFolder, "config.json");
+
+    static async Task Start()
+    {
+        // The sign-in token lives under the user's config folder: here, under the test's own.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Directory.CreateDirectory(ModFolder);
+        Directory.CreateDirectory(Path.Combine(Root, "Saves"));
+        Directory.CreateDirectory(Path.Combine(Root, "config"));
+        foreach (var file in new[] { "manifest.json", "alritia-manifest.json", "AlritiaGamesStardew.dll" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(ModFolder, file));
+        Service = await AlritiaService.Service.StartAsync(new ServiceSettings { OwnKeys = new[] { "sk-good" }, KeysWithoutCredit = new[] { "sk-broke" },
+            ManifestFile = Path.Combine(ModFolder, "alritia-manifest.json") });
+        File.WriteAllText(Config, new JsonObject { ["BaseUrl"] = Service.Url, ["DevBridge"] = true, ["Provider"] = "Custom",
+            ["ApiUrl"] = Service.Url + "/v1", ["ApiKey"] = "sk-good", ["OwnModel"] = "stand-in-chat" }.ToJsonString());
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
+        Host = Host.Launch(new HostSettings { ModsFolder = Path.Combine(Root, "Mods"), SavesFolder = Path.Combine(Root, "Saves") }, line => { lock (Lines) Lines.Add(line); });
+    }
+
+    public static string Output { get { lock (Lines) return string.Join("\n", Lines); } }
+    static int Count { get { lock (Lines) return Lines.Count; } }
+    static string Since(int start) { lock (Lines) return string.Join("\n", Lines.Skip(start)); }
+
+    /// <summary>Runs the commands one after another and gives back what the player saw meanwhile.</summary>
+    public static async Task<string> Do(params string[] commands)
+    {
+        await Started.Value;
+        var start = Count;
+        foreach (var command in commands) await Host.Send(command);
+        await Host.Until(() => true);
+        return Since(start);
+    }
+
+    /// <summary>What the player sees from now until the text appears (or 10 s pass).</summary>
+    public static async Task<string> Until(string text, params string[] commands)
+    {
+        await Started.Value;
+        var start = Count;
+        foreach (var command in commands) await Host.Send(command);
+        await Host.Until(() => Since(start).Contains(text), 600);
+        return Since(start);
+    }
+
+    /// <summary>A new save: spring 1, nothing read, no memory.</summary>
+    public static async Task<string> NewGame()
+    {
+        await Started.Value;
+        File.Delete(Path.Combine(Root, "Saves", "save.json"));
+        return await Do("load");
+    }
+}
