@@ -55,7 +55,8 @@ public sealed class Game1 : Game
     /// <summary>Makes the graphics device and the placeholder fonts and textures.</summary>
     internal void CreateDevice()
     {
-        ((IGraphicsDeviceManager)graphics).CreateDevice();
+        // One frame through MonoGame sets up its window at the back buffer's size.
+        RunOneFrame();
         staminaRect = Blank(1, 1);
         fadeToBlackRect = Blank(1, 1);
         mouseCursors = Blank(64, 64);
