@@ -84,11 +84,12 @@ namespace Alritia.Games
                     var message = err["message"].AsString(err.AsString(res.ReasonPhrase));
                     var status = (int)res.StatusCode;
                     // 401 and 403 are a key the provider refuses; 402, or OpenAI's
-                    // insufficient_quota, a key with no credit left.
+                    // insufficient_quota, a key with no credit left. Neither carries the status,
+                    // which would read as Alritia's sign-in (401) or mushies (402).
                     if (status == 401 || status == 403)
-                        throw new AlritiaException("Your API key was refused: " + message, status, "own_key_rejected");
+                        throw new AlritiaException("Your API key was refused: " + message, 0, "own_key_rejected");
                     if (status == 402 || err["code"].AsString(null) == "insufficient_quota" || err["type"].AsString(null) == "insufficient_quota")
-                        throw new AlritiaException("Your API key has no credit left: " + message, status, "own_key_no_credit");
+                        throw new AlritiaException("Your API key has no credit left: " + message, 0, "own_key_no_credit");
                     throw new AlritiaException(message, status, err["code"].AsString(null));
                 }
             }

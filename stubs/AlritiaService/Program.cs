@@ -1,6 +1,6 @@
 // STAND-IN for the Alritia service: starts it on 127.0.0.1 until Ctrl+C.
 //   dotnet run --project stubs/AlritiaService -- [--port 5080] [--keys k1,k2] [--no-credit-keys k3]
-//       [--manifest 002_AlritiaGamesStardew/alritia-manifest.json] [--balance 5]
+//       [--manifest "$PWD/002_AlritiaGamesStardew/alritia-manifest.json"] [--balance 5] [--think-ms 0]
 using AlritiaService;
 
 var settings = new ServiceSettings { Port = 5080, OwnKeys = new[] { "sk-local-test" } };
@@ -12,7 +12,12 @@ for (var i = 0; i + 1 < args.Length; i += 2)
         case "--port": settings.Port = int.Parse(value); break;
         case "--keys": settings.OwnKeys = value.Split(',', StringSplitOptions.RemoveEmptyEntries); break;
         case "--no-credit-keys": settings.KeysWithoutCredit = value.Split(',', StringSplitOptions.RemoveEmptyEntries); break;
-        case "--manifest": settings.ManifestFile = value; break;
+        case "--manifest":
+            // `dotnet run` starts in the project's folder: give the file's full path.
+            if (!File.Exists(value)) { Console.Error.WriteLine("no manifest file at " + Path.GetFullPath(value)); return 2; }
+            settings.ManifestFile = value;
+            break;
+        case "--think-ms": settings.ThinkMilliseconds = int.Parse(value); break;
         case "--balance": settings.Balance = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture); break;
         default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
     }

@@ -22,6 +22,8 @@ public sealed class ServiceSettings
     public double Balance { get; set; } = 5;
     public int AccessSeconds { get; set; } = 3600;
     public int LinkSeconds { get; set; } = 600;
+    /// <summary>How long a character thinks before answering.</summary>
+    public int ThinkMilliseconds { get; set; }
 }
 
 public sealed class Service : IAsyncDisposable
@@ -241,6 +243,7 @@ public sealed class Service : IAsyncDisposable
         api.MapPost("/turns", async (HttpContext ctx) =>
         {
             var request = await Body(ctx.Request);
+            await Task.Delay(_settings.ThinkMilliseconds);
             var ownKey = ctx.Request.Headers["X-Own-Key"].ToString();
             var own = request["ownKey"].Type == JsonValue.Kind.Object;
             if (own && !_settings.OwnKeys.Contains(ownKey)) return Error(403, "own_key_rejected", "The provider refused this API key.");
@@ -280,6 +283,7 @@ public sealed class Service : IAsyncDisposable
         {
             if (KeyRefusal(req) is { } refused) return refused;
             var body = await Body(req);
+            await Task.Delay(_settings.ThinkMilliseconds);
             string system = "", user = "";
             foreach (var m in body["messages"])
             {
@@ -291,6 +295,8 @@ public sealed class Service : IAsyncDisposable
             var ids = Regex.Matches(system, @"^- (?:\{""id"":""([a-z_]+)""|NOT ([a-z_]+):)", RegexOptions.Multiline)
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value);
             var reply = Reply(name.Length > 0 ? name : "Someone", user, ids);
+            var language = Regex.Match(system, @"Write text and choices in (.+)\.").Groups[1].Value;
+            if (language.Length > 0 && language != "English") reply.Text = "(" + language + ") " + reply.Text;
             var content = JsonValue.NewObject().Set("text", reply.Text).Set("choices", reply.Choices)
                 .Set("outputs", reply.Outputs).Set("action", reply.Action ?? JsonValue.Null).ToString();
             return Json(JsonValue.NewObject().Set("id", "chatcmpl-" + Token(8)).Set("object", "chat.completion").Set("model", body["model"].AsString(""))
@@ -333,7 +339,7 @@ public sealed class Service : IAsyncDisposable
     /// snake_case word, with name=value params) is asked for, and friendship_delta=N sets that output.</summary>
     static Answer Reply(string name, string said, IEnumerable<string> actionIds)
     {
-        var words = Regex.Matches(said, @"[\p{L}\p{N}_=.-]+").Select(m => m.Value).ToList();
+        var words = Regex.Matches(said, @"[\p{L}\p{N}_=.-]+").Select(m => m.Value.TrimEnd('.', '-')).ToList();
         var topic = words.Where(w => !w.Contains('=')).OrderByDescending(w => w.Length).FirstOrDefault() ?? "that";
         var answer = new Answer
         {

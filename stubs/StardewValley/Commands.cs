@@ -13,6 +13,7 @@ click <x> <y>      left click; rclick <x> <y> right click; mouse <x> <y> move th
 type <text>        type into the text box that has the keyboard
 answer <n>         pick answer n of a question
 face <villager>    walk up to a villager and face them; warp <location> go somewhere
+speak <villager> <text>  the game opens a line of a villager by itself (as an event or another mod would)
 time <hhmm>        set the clock; sleep  save and start the next day; load  load the save; title  back to the title
 mail               read the next letter in the mailbox; clipboard <text>  copy text
 screen             the text drawn last frame, with positions; status  the day, money, backpack and friends
@@ -43,6 +44,11 @@ lang <en|zh>       the game's language; wait <ticks>  let time pass; gmcm [list|
                 else _say("No question has that answer.");
                 return;
             case "face": Face(rest); return;
+            case "speak":
+                if (Game1.getCharacterFromName(parts[1]) is not { } speaker) { _say("No one called " + parts[1]); return; }
+                speaker.CurrentDialogue.Push(new Dialogue(speaker, null, rest[parts[1].Length..].Trim()));
+                Game1.drawDialogue(speaker);
+                return;
             case "warp":
                 if (Game1.getLocationFromName(rest) is not { } to) { _say("No place called " + rest); return; }
                 Warp(to, new Vector2(10, 10));

@@ -121,7 +121,7 @@ namespace StardewValley.Menus
         internal DialogueBox(string question, Response[] responses, GameLocation.afterQuestionBehavior answered, NPC speaker) : this(question, null, responses, answered) { }
 
         DialogueBox(string text, Dialogue dialogue, Response[] responses, GameLocation.afterQuestionBehavior answered)
-            : base(40, Game1.uiViewport.Height - 300, Game1.uiViewport.Width - 80, 280)
+            : base(40, Game1.uiViewport.Height - 300 - 40 * (responses?.Length ?? 0), Game1.uiViewport.Width - 80, 280 + 40 * (responses?.Length ?? 0))
         {
             _text = text;
             characterDialogue = dialogue;

@@ -325,6 +325,8 @@ namespace StardewValley
             var npc = new NPC { Name = name, displayName = name, Tile = tile, currentLocation = where,
                 Data = new CharacterData { BirthSeason = birthSeason, BirthDay = birthDay, CanBeRomanced = romance, HomeRegion = "Town" } };
             where.characters.Add(npc);
+            // The day's own line, shown when the player talks to them the game's way (X).
+            npc.CurrentDialogue.Push(new Dialogue(npc, null, lines.Split("#$e#")[0]));
             var dialogue = new Dictionary<string, string> { ["Mon"] = lines, ["Introduction"] = "Oh, you're the new farmer. I'm " + name + "." };
             LocalizedContentManager.Assets["Characters/Dialogue/" + name] = () => new Dictionary<string, string>(dialogue);
             Game1.NPCGiftTastes[name] = tastes;
