@@ -11,6 +11,7 @@ static class Game
     static readonly List<string> Lines = new();
     static readonly Lazy<Task> Started = new(() => Task.Run(Start));
     public static Service Service { get; private set; } = null!;
+    public static readonly ServiceSettings Settings = new() { OwnKeys = new[] { "sk-good" }, KeysWithoutCredit = new[] { "sk-broke" } };
     public static Host Host { get; private set; } = null!;
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "alritia-game-" + Guid.NewGuid().ToString("N")[..8]);
     public static readonly string ModFolder = Path.Combine(Root, "Mods", "AlritiaGamesStardew");
@@ -25,11 +26,15 @@ static class Game
         Directory.CreateDirectory(Path.Combine(Root, "config"));
         foreach (var file in new[] { "manifest.json", "alritia-manifest.json", "AlritiaGamesStardew.dll" })
             File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(ModFolder, file));
-        Service = await AlritiaService.Service.StartAsync(new ServiceSettings { OwnKeys = new[] { "sk-good" }, KeysWithoutCredit = new[] { "sk-broke" },
-            ManifestFile = Path.Combine(ModFolder, "alritia-manifest.json") });
+        Settings.ManifestFile = Path.Combine(ModFolder, "alritia-manifest.json");
+        Service = await AlritiaService.Service.StartAsync(Settings);
+        // The system's browser command is the game stand-in's, which visits the page.
+        var repo = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repo, "AlritiaGames.slnx"))) repo = Path.GetDirectoryName(repo)!;
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(repo, "stubs", "StardewValley") + ":" + Environment.GetEnvironmentVariable("PATH"));
         File.WriteAllText(Config, new JsonObject { ["BaseUrl"] = Service.Url, ["DevBridge"] = true, ["Provider"] = "Custom",
             ["ApiUrl"] = Service.Url + "/v1", ["ApiKey"] = "sk-good", ["OwnModel"] = "stand-in-chat" }.ToJsonString());
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { File.WriteAllText("/tmp/game-output.txt", Output); try { Directory.Delete(Root, true); } catch { } };
         Host = Host.Launch(new HostSettings { ModsFolder = Path.Combine(Root, "Mods"), SavesFolder = Path.Combine(Root, "Saves") }, line => { lock (Lines) Lines.Add(line); });
     }
 
@@ -55,6 +60,41 @@ static class Game
         foreach (var command in commands) await Host.Send(command);
         await Host.Until(() => Since(start).Contains(text), 600);
         return Since(start);
+    }
+
+    /// <summary>Clicks the middle of the first text drawn last frame that holds the label, as a player would.</summary>
+    public static async Task<string> Click(string label, string button = "click")
+    {
+        var screen = await Do("screen");
+        var texts = screen.Split('\n').Where(l => l.StartsWith("  (")).Select(l => (Line: l, Text: l[(l.IndexOf(") ") + 2)..])).ToList();
+        var line = texts.FirstOrDefault(t => t.Text == label).Line ?? texts.First(t => t.Text.Contains(label)).Line;
+        var at = line.Trim()[1..line.Trim().IndexOf(')')].Split(',');
+        return await Do($"{button} {int.Parse(at[0]) + 10} {int.Parse(at[1]) + 10}", "wait 2");
+    }
+
+    /// <summary>The mod's settings: Alritia as the provider, signed in through the browser.</summary>
+    public static async Task SignIn()
+    {
+        await Do("alritia_stardew_settings", "wait 2");
+        await Click("Provider");
+        await Click("Alritia");
+        await Click("Sign in / sign up with Alritia");
+        await Click("Sign in / sign up in the browser");
+        await Until("HUD: Signed in to Alritia");
+        await Do("wait 10", "key Escape", "wait 2");
+    }
+
+    /// <summary>The mod's settings: the player's own key at the service stand-in's endpoint.</summary>
+    public static async Task OwnKey(string key)
+    {
+        await Do("alritia_stardew_settings", "wait 2");
+        await Click("Provider");
+        // Custom is on the second page of providers.
+        if (!(await Do("screen")).Contains("Custom (OpenAI-compatible)")) await Click("Next page");
+        await Click("Custom (OpenAI-compatible)");
+        await Do("clipboard " + key);
+        await Click("API Key");
+        await Do("key Escape", "wait 2");
     }
 
     /// <summary>A new save: spring 1, nothing read, no memory.</summary>

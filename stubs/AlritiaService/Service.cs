@@ -295,6 +295,8 @@ public sealed class Service : IAsyncDisposable
             var ids = Regex.Matches(system, @"^- (?:\{""id"":""([a-z_]+)""|NOT ([a-z_]+):)", RegexOptions.Multiline)
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value);
             var reply = Reply(name.Length > 0 ? name : "Someone", user, ids);
+            foreach (Match r in Regex.Matches(system, @"^- ([a-z_]+): (done|did not happen)(?: \((.*)\))?$", RegexOptions.Multiline))
+                reply.Text += Result(r.Groups[1].Value, r.Groups[2].Value == "done", r.Groups[3].Success ? r.Groups[3].Value : null);
             var language = Regex.Match(system, @"Write text and choices in (.+)\.").Groups[1].Value;
             if (language.Length > 0 && language != "English") reply.Text = "(" + language + ") " + reply.Text;
             var content = JsonValue.NewObject().Set("text", reply.Text).Set("choices", reply.Choices)
@@ -334,6 +336,10 @@ public sealed class Service : IAsyncDisposable
         res.WriteAsync("event: " + name + "\ndata: " + data + "\n\n").ContinueWith(_ => res.Body.FlushAsync()).Unwrap();
 
     sealed class Answer { public string Text; public JsonValue Choices, Outputs, Action; }
+
+    /// <summary>What the game told the character about its last action, said back.</summary>
+    static string Result(string action, bool applied, string note) =>
+        $" (I know {action} {(applied ? "happened" : "did not happen")}{(note == null ? "" : ": " + note)}.)";
 
     /// <summary>The reply to the player's words: an action id they typed (a known one, or any
     /// snake_case word, with name=value params) is asked for, and friendship_delta=N sets that output.</summary>
@@ -377,6 +383,7 @@ public sealed class Service : IAsyncDisposable
         var said = request["text"].AsString("");
         var offered = manifest["actions"].Select(a => a["id"].AsString()).Where(id => id != null).ToList();
         var reply = Reply(name, said, offered);
+        foreach (var r in request["results"]) reply.Text += Result(r["action"].AsString(), r["applied"].AsBool(), r["note"].AsString());
         if (request["language"].AsString("English") != "English") reply.Text = "(" + request["language"].AsString() + ") " + reply.Text;
         if (reply.Action != null) Check(reply.Action, manifest, request);
         if (reply.Action != null && reply.Action["status"].AsString() != "accepted") reply.Choices = JsonValue.NewArray();

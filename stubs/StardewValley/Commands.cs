@@ -16,6 +16,7 @@ face <villager>    walk up to a villager and face them; warp <location> go somew
 speak <villager> <text>  the game opens a line of a villager by itself (as an event or another mod would)
 time <hhmm>        set the clock; sleep  save and start the next day; load  load the save; title  back to the title
 mail               read the next letter in the mailbox; clipboard <text>  copy text
+item <id> [count]  pick up an item (ids: status lists the backpack; 16 18 20 22 24 66 72 128 139 206 613 724)
 screen             the text drawn last frame, with positions; status  the day, money, backpack and friends
 lang <en|zh>       the game's language; wait <ticks>  let time pass; gmcm [list|set <name> <value>|save|reset]
 <mod command>      a mod's console command; help; quit";
@@ -63,6 +64,10 @@ lang <en|zh>       the game's language; wait <ticks>  let time pass; gmcm [list|
                 _say("At the title screen.");
                 return;
             case "mail": Mail(); return;
+            case "item":
+                var item = ItemRegistry.Create(parts[1], parts.Length > 2 ? Arg(2) : 1);
+                if (!Game1.player.addItemToInventoryBool(item)) _say("The backpack is full.");
+                return;
             case "clipboard": DesktopClipboard.SetText(rest); _say("Copied."); return;
             case "screen": Screen(); return;
             case "status": Status(); return;
