@@ -34,7 +34,7 @@ static class Game
         Environment.SetEnvironmentVariable("PATH", Path.Combine(repo, "stubs", "StardewValley") + ":" + Environment.GetEnvironmentVariable("PATH"));
         File.WriteAllText(Config, new JsonObject { ["BaseUrl"] = Service.Url, ["DevBridge"] = true, ["Provider"] = "Custom",
             ["ApiUrl"] = Service.Url + "/v1", ["ApiKey"] = "sk-good", ["OwnModel"] = "stand-in-chat" }.ToJsonString());
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { File.WriteAllText("/tmp/game-output.txt", Output); try { Directory.Delete(Root, true); } catch { } };
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
         Host = Host.Launch(new HostSettings { ModsFolder = Path.Combine(Root, "Mods"), SavesFolder = Path.Combine(Root, "Saves") }, line => { lock (Lines) Lines.Add(line); });
     }
 
@@ -62,14 +62,16 @@ static class Game
         return Since(start);
     }
 
-    /// <summary>Clicks the middle of the first text drawn last frame that holds the label, as a player would.</summary>
-    public static async Task<string> Click(string label, string button = "click")
+    /// <summary>Clicks the first text drawn last frame that is (or holds) the label, as a player would;
+    /// then waits for <paramref name="until"/> to be seen, when given.</summary>
+    public static async Task<string> Click(string label, string until = null)
     {
         var screen = await Do("screen");
         var texts = screen.Split('\n').Where(l => l.StartsWith("  (")).Select(l => (Line: l, Text: l[(l.IndexOf(") ") + 2)..])).ToList();
         var line = texts.FirstOrDefault(t => t.Text == label).Line ?? texts.First(t => t.Text.Contains(label)).Line;
         var at = line.Trim()[1..line.Trim().IndexOf(')')].Split(',');
-        return await Do($"{button} {int.Parse(at[0]) + 10} {int.Parse(at[1]) + 10}", "wait 2");
+        var click = $"click {int.Parse(at[0]) + 10} {int.Parse(at[1]) + 10}";
+        return until == null ? await Do(click, "wait 2") : await Until(until, click);
     }
 
     /// <summary>The mod's settings: Alritia as the provider, signed in through the browser.</summary>
@@ -78,9 +80,12 @@ static class Game
         await Do("alritia_stardew_settings", "wait 2");
         await Click("Provider");
         await Click("Alritia");
-        await Click("Sign in / sign up with Alritia");
-        await Click("Sign in / sign up in the browser");
-        await Until("HUD: Signed in to Alritia");
+        if ((await Do("screen")).Contains("Sign in / sign up with Alritia"))
+        {
+            await Click("Sign in / sign up with Alritia");
+            await Click("Sign in / sign up in the browser");
+            await Until("HUD: Signed in to Alritia");
+        }
         await Do("wait 10", "key Escape", "wait 2");
     }
 

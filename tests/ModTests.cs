@@ -89,6 +89,7 @@ public class ModTests
         Assert.Contains("6:00 am", time);
 
         // Typed into the open text box by the bridge, then sent as the ok button would.
+        await Game.OwnKey("sk-good");
         await Game.Do("face Abigail", "key Q");
         said = await Bridge("type hello there\n", "said: hello there");
         Assert.Contains("typing: hello there", said);

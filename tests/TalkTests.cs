@@ -68,4 +68,124 @@ public class TalkTests
         }
         finally { Game.Settings.ThinkMilliseconds = 0; }
     }
+
+    [Fact]
+    public async Task GiftsLeaveTheBackpackAndKeepToTheGamesRules()
+    {
+        await Game.NewGame();
+        await Game.OwnKey("sk-good");
+        await Game.Do("face Abigail", "key Q", "wait 2");
+        await Game.Click("Give a gift");
+        Assert.Contains("(no) Axe", await Game.Do("screen"));
+        var given = await Game.Click("Diamond", "(menu: DialogueBox)") + await Game.Until("[question]", "key Enter");
+        Assert.Contains("Friendship with Abigail: +80", given);
+        Assert.Contains("Backpack: - Diamond", given);
+        Assert.Contains("HUD: Gave Abigail Diamond", given);
+        Assert.Contains("To you it is one of your favourite things", given);
+
+        // Once a day: from the choices, a second gift is refused and stays in the backpack.
+        await Game.Do("answer 5", "wait 2");
+        var refused = await Game.Click("Daffodil", "(menu: DialogueBox)");
+        Assert.Contains("HUD: Abigail can't take any more gifts right now", refused);
+        Assert.Contains("you already got a gift from the player today", refused);
+        Assert.Contains("Daffodil", await Game.Do("key Enter", "answer 6", "status"));
+
+        // Twice a week: the second day takes one more, the third refuses it.
+        await Game.Do("sleep", "face Abigail", "key Q", "wait 2");
+        await Game.Click("Give a gift");
+        await Game.Click("Daffodil", "(menu: DialogueBox)");
+        await Game.Do("key Enter", "answer 6", "sleep", "face Abigail", "key Q", "wait 2");
+        await Game.Click("Give a gift");
+        refused = await Game.Click("Parsnip", "(menu: DialogueBox)");
+        Assert.Contains("you already got two gifts from the player this week", refused);
+        await Game.Do("key Enter", "answer 6");
+    }
+
+    [Fact]
+    public async Task TheVillagersActionsHappenInTheGame()
+    {
+        await Game.NewGame();
+        await Game.OwnKey("sk-good");
+        await Game.Do("face Emily");
+        Assert.Contains("Backpack: + Salmon x1", await Say("give_item item=Salmon"));
+        await Game.Do("item 16", "item 20", "item 22", "item 66", "item 128", "item 613", "item 724");
+        var full = await Say("give_item item=Pizza", "answer 4");
+        Assert.Contains("Pizza drops on the ground.", full);
+        Assert.Contains("HUD: Backpack full: Pizza is on the ground", full);
+        // Own key: the manifest wants four hearts for gold.
+        Assert.Contains("HUD: Emily didn't actually hand anything over.", await Game.Until("(menu: DialogueBox)", "answer 4", "type give_gold amount=50", "key Enter"));
+        await Game.Do("key Enter", "wait 2", "answer 3");
+
+        await Game.SignIn();
+        await Game.Do("face Emily");
+        Assert.Contains("HUD: Emily gave you 50g", await Say("give_gold amount=50"));
+        Assert.Contains("550g", await Game.Do("answer 6", "status"));
+    }
+
+    [Fact]
+    public async Task AMeetingIsKeptWhenThePlayerComesAndBroughtUpWhenMissed()
+    {
+        await Game.NewGame();
+        await Game.OwnKey("sk-good");
+        await Game.Do("time 1700", "face Emily");
+        Assert.Contains("HUD: Emily: Stardrop Saloon, 6:00 pm", await Say("invite place=saloon hour=18"));
+        Assert.Contains("Emily comes to Stardrop Saloon", await Game.Until("Emily comes", "answer 6", "warp Saloon"));
+        var met = await Game.Until("(menu: DialogueBox)", "face Emily");
+        Assert.Contains("came to saloon at 5:00 pm to meet you", met);
+        await Game.Do("key Enter", "wait 2", "answer 6");
+
+        await Game.Do("face Lewis");
+        await Say("invite place=beach hour=18");
+        await Game.Do("answer 6", "time 2100", "wait 90");
+        var missed = await Say("sorry I'm late");
+        Assert.Contains("the player never came to beach at 6:00 pm", missed);
+        Assert.DoesNotContain("never came", await Say("anyway", "answer 4"));
+        await Game.Do("answer 6");
+    }
+
+    [Fact]
+    public async Task FriendshipFromTalkKeepsToTheDailyCapBothWays()
+    {
+        await Game.NewGame();
+        await Game.OwnKey("sk-good");
+        await Game.Do("gmcm set Friendship from talking, per day 40", "face Abigail");
+        Assert.Contains("Friendship with Abigail: +20", await Say("lovely friendship_delta=20"));
+        Assert.Contains("Friendship with Abigail: -20", await Say("rude friendship_delta=-20", "answer 4"));
+        var capped = await Say("lovely again friendship_delta=20", "answer 4");
+        Assert.DoesNotContain("Friendship with Abigail", capped);
+        await Game.Do("answer 6", "gmcm reset");
+    }
+
+    [Fact]
+    public async Task TheVillagersOwnLinesWaitAndAStrayLineIsClosedOnlyMidTalk()
+    {
+        await Game.NewGame();
+        await Game.OwnKey("sk-good");
+        await Game.Do("face Abigail", "key Q", "wait 2");
+        var stray = await Game.Do("speak Abigail Hey, wait a second!", "wait 5", "screen");
+        Assert.Contains("(menu: TextInputMenu)", stray);
+        Assert.Contains("screen: TextInputMenu", stray);
+        await Game.Do("key Enter", "wait 2");
+        Assert.Contains("[Abigail] I love the rain.", await Game.Do("key X", "wait 2"));
+        Assert.Contains("screen: DialogueBox", await Game.Do("key Enter", "speak Emily Good morning!", "wait 5", "screen"));
+        await Game.Do("key Enter");
+    }
+
+    [Fact]
+    public async Task AnActionTheGameCantDoIsReportedAsNotDone()
+    {
+        var manifest = Path.Combine(Game.Root, "service-manifest.json");
+        File.WriteAllText(manifest, "{\"actions\":[{\"id\":\"wave\"}]}");
+        await Game.NewGame();
+        await Game.SignIn();
+        Game.Settings.ManifestFile = manifest;
+        try
+        {
+            await Game.Do("face Lewis");
+            await Say("wave");
+            Assert.Contains("(I know wave did not happen: this game does not do that.)", await Say("hello", "answer 4"));
+            await Game.Do("answer 6");
+        }
+        finally { Game.Settings.ManifestFile = Path.Combine(Game.ModFolder, "alritia-manifest.json"); }
+    }
 }
