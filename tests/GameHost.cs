@@ -24,6 +24,17 @@ static class Game
         Directory.CreateDirectory(ModFolder);
         Directory.CreateDirectory(Path.Combine(Root, "Saves"));
         Directory.CreateDirectory(Path.Combine(Root, "config"));
+        // A content pack: Abigail's own page and rules over the "*" floor for everyone.
+        var pack = Directory.CreateDirectory(Path.Combine(Root, "Mods", "[AG] Moody Abigail")).FullName;
+        File.WriteAllText(Path.Combine(pack, "manifest.json"), "{\"Name\":\"Moody Abigail\",\"Author\":\"tests\",\"Version\":\"1.0.0\",\"UniqueID\":\"tests.MoodyAbigail\",\"ContentPackFor\":{\"UniqueID\":\"Alritia.Stardew\"}}");
+        File.WriteAllText(Path.Combine(pack, "alritia-pack.json"), """
+            { "Everyone": "Pelican Town has a new bakery.",
+              "Villagers": {
+                "*": { "Actions": { "give_gold": { "Range": { "amount": { "Max": 100 } } } } },
+                "abigail": { "About": "Abigail is in a gloomy mood this week.", "Replace": true,
+                  "Actions": { "give_gold": { "Range": { "amount": { "Max": 10 } } }, "give_item": { "Only": { "item": [ "Amethyst" ] } },
+                               "invite": { "Off": true, "Reason": "busy this week" } } } } }
+            """);
         foreach (var file in new[] { "manifest.json", "alritia-manifest.json", "AlritiaGamesStardew.dll" })
             File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(ModFolder, file));
         Settings.ManifestFile = Path.Combine(ModFolder, "alritia-manifest.json");
@@ -83,8 +94,7 @@ static class Game
         if ((await Do("screen")).Contains("Sign in / sign up with Alritia"))
         {
             await Click("Sign in / sign up with Alritia");
-            await Click("Sign in / sign up in the browser");
-            await Until("HUD: Signed in to Alritia");
+            await Click("Sign in / sign up in the browser", "HUD: Signed in to Alritia");
         }
         await Do("wait 10", "key Escape", "wait 2");
     }
@@ -100,6 +110,15 @@ static class Game
         await Do("clipboard " + key);
         await Click("API Key");
         await Do("key Escape", "wait 2");
+    }
+
+    /// <summary>A whole exchange with the villager faced: the words said, the line read, then
+    /// Goodbye from the choices. <paramref name="open"/> is how the text box is reached.</summary>
+    public static async Task<string> Talk(string words, string open = "key Q")
+    {
+        var text = await Until("(menu: DialogueBox)", open, "type " + words, "key Enter") + await Until("[question]", "key Enter");
+        var bye = System.Text.RegularExpressions.Regex.Match(text, @"(\d)\) Goodbye\.").Groups[1].Value;
+        return text + await Do("answer " + bye);
     }
 
     /// <summary>A new save: spring 1, nothing read, no memory.</summary>

@@ -174,18 +174,22 @@ public class TalkTests
     [Fact]
     public async Task AnActionTheGameCantDoIsReportedAsNotDone()
     {
+        // The account's manifest, fetched when a save loads signed in, offers an action the mod has no handler for.
         var manifest = Path.Combine(Game.Root, "service-manifest.json");
-        File.WriteAllText(manifest, "{\"actions\":[{\"id\":\"wave\"}]}");
+        File.WriteAllText(manifest, "{\"inputs\":[{\"id\":\"hearts\"}],\"actions\":[{\"id\":\"wave\"}]}");
         await Game.NewGame();
         await Game.SignIn();
         Game.Settings.ManifestFile = manifest;
         try
         {
-            await Game.Do("face Lewis");
-            await Say("wave");
-            Assert.Contains("(I know wave did not happen: this game does not do that.)", await Say("hello", "answer 4"));
-            await Game.Do("answer 6");
+            await Game.Do("load", "wait 30", "face Lewis");
+            Assert.Contains("Lewis does it: wave.", await Game.Talk("wave"));
+            Assert.Contains("(I know wave did not happen: this game does not do that.)", await Game.Talk("hello"));
         }
-        finally { Game.Settings.ManifestFile = Path.Combine(Game.ModFolder, "alritia-manifest.json"); }
+        finally
+        {
+            Game.Settings.ManifestFile = Path.Combine(Game.ModFolder, "alritia-manifest.json");
+            await Game.Do("load", "wait 30");
+        }
     }
 }

@@ -161,8 +161,8 @@ internal sealed class SettingsMenu : IClickableMenu
 			case Page.Account:
 				rows.Add(new Row { Header = true, Label = Talk.Text("Account", "账号") });
 				rows.Add(new Row { Label = me.Name ?? Talk.Text("Signed in", "已登录"), Value = me.Balance is { } bal ? Talk.Text($"{bal:0.#} mushies", $"{bal:0.#} 蘑菇币") : "……" });
-				rows.Add(new Row { Label = Talk.Text("Top up mushies", "充值蘑菇币"), Value = Talk.Text("open page", "去网页"), Link = true, Click = () => Browse(me.PlansUrl ?? cfg.BaseUrl + "/app/plans") });
-				rows.Add(new Row { Label = Talk.Text("Daily quests", "每日任务"), Value = Talk.Text("open page", "去网页"), Click = () => Browse(cfg.BaseUrl + "/app/quests") });
+				rows.Add(new Row { Label = Talk.Text("Top up mushies", "充值蘑菇币"), Value = Talk.Text("open page", "去网页"), Link = true, Click = () => Browse(me.PlansUrl ?? _mod.Alritia.Origin + "/app/plans") });
+				rows.Add(new Row { Label = Talk.Text("Daily quests", "每日任务"), Value = Talk.Text("open page", "去网页"), Click = () => Browse(_mod.Alritia.Origin + "/app/quests") });
 				rows.Add(new Row { Label = Talk.Text("Sign out", "退出登录"), Warn = true, Click = () => { SignOut(); Go(Page.Main); } });
 				rows.Add(Back());
 				break;
@@ -750,7 +750,7 @@ internal sealed class SettingsMenu : IClickableMenu
 
 			if (_page == Page.About)
 			{
-				var site = new Row { Label = Talk.Text("Open alritia.example", "打开 alritia.example"), Link = true, Click = () => Browse(_mod.Config.BaseUrl) };
+				var site = new Row { Label = Talk.Text("Open alritia.example", "打开 alritia.example"), Link = true, Click = () => Browse(_mod.Alritia.Origin) };
 				y = DrawRow(b, site, left, right, y, mx, my);
 			}
 		}

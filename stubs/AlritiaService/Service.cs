@@ -42,6 +42,8 @@ public sealed class Service : IAsyncDisposable
     readonly object _wallet = new();
 
     public string Url { get; private set; }
+    /// <summary>The last turn asked for, through the account or an own key, as it came.</summary>
+    public JsonValue LastRequest { get; private set; }
     public double Balance { get; set; }
 
     Service(ServiceSettings settings)
@@ -242,7 +244,7 @@ public sealed class Service : IAsyncDisposable
 
         api.MapPost("/turns", async (HttpContext ctx) =>
         {
-            var request = await Body(ctx.Request);
+            var request = LastRequest = await Body(ctx.Request);
             await Task.Delay(_settings.ThinkMilliseconds);
             var ownKey = ctx.Request.Headers["X-Own-Key"].ToString();
             var own = request["ownKey"].Type == JsonValue.Kind.Object;
@@ -282,7 +284,7 @@ public sealed class Service : IAsyncDisposable
         app.MapPost("/v1/chat/completions", async (HttpRequest req) =>
         {
             if (KeyRefusal(req) is { } refused) return refused;
-            var body = await Body(req);
+            var body = LastRequest = await Body(req);
             await Task.Delay(_settings.ThinkMilliseconds);
             string system = "", user = "";
             foreach (var m in body["messages"])
