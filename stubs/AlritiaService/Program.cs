@@ -1,6 +1,6 @@
 // STAND-IN for the Alritia service: starts it on 127.0.0.1 until Ctrl+C.
 //   dotnet run --project stubs/AlritiaService -- [--port 5080] [--keys k1,k2] [--no-credit-keys k3]
-//       [--manifest "$PWD/002_AlritiaGamesStardew/alritia-manifest.json"] [--balance 5] [--think-ms 0]
+//       [--manifest "$PWD/002_AlritiaGamesStardew/alritia-manifest.json"] [--think-ms 0]
 using AlritiaService;
 
 var settings = new ServiceSettings { Port = 5080, OwnKeys = new[] { "sk-local-test" } };
@@ -18,7 +18,6 @@ for (var i = 0; i + 1 < args.Length; i += 2)
             settings.ManifestFile = value;
             break;
         case "--think-ms": settings.ThinkMilliseconds = int.Parse(value); break;
-        case "--balance": settings.Balance = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture); break;
         default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
     }
 }
