@@ -88,16 +88,17 @@ static class Game
     /// <summary>The mod's settings: Alritia as the provider, signed in through the browser.</summary>
     public static async Task SignIn()
     {
-        await Do("alritia_stardew_settings", "wait 2");
+        // Signed out first, so the sign-in is fresh whatever an earlier test did to the tokens.
+        await Do("alritia_stardew_signout", "alritia_stardew_settings", "wait 2");
         await Click("Provider");
         await Click("Alritia");
-        if ((await Do("screen")).Contains("Sign in / sign up with Alritia"))
-        {
-            await Click("Sign in / sign up with Alritia");
-            await Click("Sign in / sign up in the browser", "HUD: Signed in to Alritia");
-        }
+        await Click("Sign in / sign up with Alritia");
+        await Click("Sign in / sign up in the browser", "HUD: Signed in to Alritia");
         await Do("wait 10", "key Escape", "wait 2");
     }
+
+    /// <summary>Waits (10 s at most) until the player has seen the text, at any time.</summary>
+    public static Task Seen(string text) => Host.Until(() => Output.Contains(text), 600);
 
     /// <summary>The mod's settings: the player's own key at the service stand-in's endpoint.</summary>
     public static async Task OwnKey(string key)

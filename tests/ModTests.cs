@@ -93,7 +93,8 @@ public class ModTests
         await Game.Do("face Abigail", "key Q");
         said = await Bridge("type hello there\n", "said: hello there");
         Assert.Contains("typing: hello there", said);
-        Assert.Contains("[Abigail]", await Game.Until("[Abigail]"));
+        await Game.Seen("[Abigail] Abigail listens. \"hello there\"");
+        Assert.Contains("[Abigail] Abigail listens. \"hello there\"", Game.Output);
         await Bridge("freeze off\ncursor on\n", "cursor shown");
     }
 }

@@ -182,7 +182,7 @@ public class TalkTests
         Game.Settings.ManifestFile = manifest;
         try
         {
-            await Game.Do("load", "wait 30", "face Lewis");
+            await Game.Do("load", "wait 60", "face Lewis");
             Assert.Contains("Lewis does it: wave.", await Game.Talk("wave"));
             Assert.Contains("(I know wave did not happen: this game does not do that.)", await Game.Talk("hello"));
         }
