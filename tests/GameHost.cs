@@ -113,11 +113,15 @@ static class Game
         await Do("key Escape", "wait 2");
     }
 
+    /// <summary>Says the words to the villager faced, reads the line and waits for the choices.</summary>
+    public static async Task<string> Say(string words, string open = "key Q") =>
+        await Until("(menu: DialogueBox)", open, "type " + words, "key Enter") + await Until("[question]", "key Enter");
+
     /// <summary>A whole exchange with the villager faced: the words said, the line read, then
     /// Goodbye from the choices. <paramref name="open"/> is how the text box is reached.</summary>
     public static async Task<string> Talk(string words, string open = "key Q")
     {
-        var text = await Until("(menu: DialogueBox)", open, "type " + words, "key Enter") + await Until("[question]", "key Enter");
+        var text = await Say(words, open);
         var bye = System.Text.RegularExpressions.Regex.Match(text, @"(\d)\) Goodbye\.").Groups[1].Value;
         return text + await Do("answer " + bye);
     }

@@ -5,17 +5,13 @@ namespace Tests;
 /// <summary>Talking to villagers in the game stand-in, through the mod as Valley wires it.</summary>
 public class TalkTests
 {
-    /// <summary>Says the words to the villager faced, reads the line and waits for the choices.</summary>
-    static async Task<string> Say(string words, string first = "key Q") =>
-        await Game.Until("(menu: DialogueBox)", first, "type " + words, "key Enter") + await Game.Until("[question]", "key Enter");
-
     [Fact]
     public async Task AnOwnKeyTalkGoesFromTheKeyToTheLineAndItsChoices()
     {
         await Game.NewGame();
         await Game.OwnKey("sk-good");
         await Game.Do("face Abigail");
-        var talk = await Say("hi everyone");
+        var talk = await Game.Say("hi everyone");
         Assert.Contains("(menu: ThinkingMenu)", talk);
         Assert.Contains("[Abigail] Abigail listens. \"hi everyone\"", talk);
         Assert.Contains("1) Tell me more about everyone.", talk);
@@ -107,9 +103,9 @@ public class TalkTests
         await Game.NewGame();
         await Game.OwnKey("sk-good");
         await Game.Do("face Emily");
-        Assert.Contains("Backpack: + Salmon x1", await Say("give_item item=Salmon"));
+        Assert.Contains("Backpack: + Salmon x1", await Game.Say("give_item item=Salmon"));
         await Game.Do("item 16", "item 20", "item 22", "item 66", "item 128", "item 613", "item 724");
-        var full = await Say("give_item item=Pizza", "answer 4");
+        var full = await Game.Say("give_item item=Pizza", "answer 4");
         Assert.Contains("Pizza drops on the ground.", full);
         Assert.Contains("HUD: Backpack full: Pizza is on the ground", full);
         // Own key: the manifest wants four hearts for gold.
@@ -118,7 +114,7 @@ public class TalkTests
 
         await Game.SignIn();
         await Game.Do("face Emily");
-        Assert.Contains("HUD: Emily gave you 50g", await Say("give_gold amount=50"));
+        Assert.Contains("HUD: Emily gave you 50g", await Game.Say("give_gold amount=50"));
         Assert.Contains("550g", await Game.Do("answer 6", "status"));
     }
 
@@ -128,18 +124,18 @@ public class TalkTests
         await Game.NewGame();
         await Game.OwnKey("sk-good");
         await Game.Do("time 1700", "face Emily");
-        Assert.Contains("HUD: Emily: Stardrop Saloon, 6:00 pm", await Say("invite place=saloon hour=18"));
+        Assert.Contains("HUD: Emily: Stardrop Saloon, 6:00 pm", await Game.Say("invite place=saloon hour=18"));
         Assert.Contains("Emily comes to Stardrop Saloon", await Game.Until("Emily comes", "answer 6", "warp Saloon"));
         var met = await Game.Until("(menu: DialogueBox)", "face Emily");
         Assert.Contains("came to saloon at 5:00 pm to meet you", met);
         await Game.Do("key Enter", "wait 2", "answer 6");
 
         await Game.Do("face Lewis");
-        await Say("invite place=beach hour=18");
+        await Game.Say("invite place=beach hour=18");
         await Game.Do("answer 6", "time 2100", "wait 90");
-        var missed = await Say("sorry I'm late");
+        var missed = await Game.Say("sorry I'm late");
         Assert.Contains("the player never came to beach at 6:00 pm", missed);
-        Assert.DoesNotContain("never came", await Say("anyway", "answer 4"));
+        Assert.DoesNotContain("never came", await Game.Say("anyway", "answer 4"));
         await Game.Do("answer 6");
     }
 
@@ -149,9 +145,9 @@ public class TalkTests
         await Game.NewGame();
         await Game.OwnKey("sk-good");
         await Game.Do("gmcm set Friendship from talking, per day 40", "face Abigail");
-        Assert.Contains("Friendship with Abigail: +20", await Say("lovely friendship_delta=20"));
-        Assert.Contains("Friendship with Abigail: -20", await Say("rude friendship_delta=-20", "answer 4"));
-        var capped = await Say("lovely again friendship_delta=20", "answer 4");
+        Assert.Contains("Friendship with Abigail: +20", await Game.Say("lovely friendship_delta=20"));
+        Assert.Contains("Friendship with Abigail: -20", await Game.Say("rude friendship_delta=-20", "answer 4"));
+        var capped = await Game.Say("lovely again friendship_delta=20", "answer 4");
         Assert.DoesNotContain("Friendship with Abigail", capped);
         await Game.Do("answer 6", "gmcm reset");
     }

@@ -19,7 +19,6 @@ public sealed class ServiceSettings
     public string[] OwnKeys { get; set; } = Array.Empty<string>();
     public string[] KeysWithoutCredit { get; set; } = Array.Empty<string>();
     public string ManifestFile { get; set; }
-    public double Balance { get; set; } = 5;
     public int AccessSeconds { get; set; } = 3600;
     public int LinkSeconds { get; set; } = 600;
     /// <summary>How long a character thinks before answering.</summary>
@@ -44,12 +43,12 @@ public sealed class Service : IAsyncDisposable
     public string Url { get; private set; }
     /// <summary>The last turn asked for, through the account or an own key, as it came.</summary>
     public JsonValue LastRequest { get; private set; }
-    public double Balance { get; set; }
+    /// <summary>The free balance, in mushies.</summary>
+    public double Balance { get; set; } = 5;
 
     Service(ServiceSettings settings)
     {
         _settings = settings;
-        Balance = settings.Balance;
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.UseUrls("http://127.0.0.1:" + settings.Port);

@@ -103,7 +103,6 @@ public sealed partial class Host
         using var game = new Game1();
         game.CreateDevice();
         Batch = new SpriteBatch(Game1.graphics.GraphicsDevice);
-        World.NewPlayer();
         LoadMods();
         Each(() => Events.RaiseGameLaunched());
         StartSave(load: true);

@@ -101,7 +101,7 @@ namespace StardewModdingAPI
         IReflectedField<TValue> GetField<TValue>(object obj, string name, bool required = true);
         IReflectedMethod GetMethod(object obj, string name, bool required = true);
     }
-    public interface IReflectedField<TValue> { TValue GetValue(); void SetValue(TValue value); }
+    public interface IReflectedField<TValue> { TValue GetValue(); }
     public interface IReflectedMethod { object Invoke(params object[] arguments); }
 
     public interface IModEvents
@@ -183,7 +183,6 @@ namespace StardewModdingAPI
         sealed class Field<TValue>(object obj, FieldInfo field) : IReflectedField<TValue>
         {
             public TValue GetValue() => (TValue)field.GetValue(obj);
-            public void SetValue(TValue value) => field.SetValue(obj, value);
         }
 
         sealed class Method(object obj, MethodInfo method) : IReflectedMethod

@@ -16,7 +16,7 @@ namespace StardewValley.GameData.Objects
     public sealed class ObjectData
     {
         public string Name, DisplayName, Description;
-        public int Category, Price;
+        public int Category;
     }
 }
 
@@ -69,14 +69,14 @@ namespace StardewValley
         public bool canBeGivenAsGift() => Category < 0;
     }
 
-    public sealed class ParsedItemData { public string QualifiedItemId, DisplayName; }
+    public sealed class ParsedItemData { public string DisplayName; }
 
     public static class ItemRegistry
     {
         static string Bare(string id) => id.StartsWith("(O)") ? id[3..] : id;
 
         public static ParsedItemData GetData(string id) =>
-            id != null && Game1.objectData.TryGetValue(Bare(id), out var data) ? new ParsedItemData { QualifiedItemId = "(O)" + Bare(id), DisplayName = data.DisplayName } : null;
+            id != null && Game1.objectData.TryGetValue(Bare(id), out var data) ? new ParsedItemData { DisplayName = data.DisplayName } : null;
 
         public static Item Create(string id, int amount = 1)
         {
@@ -90,9 +90,8 @@ namespace StardewValley
     {
         public int Points, GiftsToday, GiftsThisWeek;
         public string Status = "Friendly";
-        public bool RoommateMarriage;
         public bool IsMarried() => Status == "Married";
-        public bool IsRoommate() => IsMarried() && RoommateMarriage;
+        public bool IsRoommate() => false;             // no one in the small world is a roommate
         public bool IsEngaged() => Status == "Engaged";
         public bool IsDating() => Status == "Dating";
         public bool IsDivorced() => Status == "Divorced";
@@ -233,7 +232,7 @@ namespace StardewValley
 
     public sealed class HUDMessage
     {
-        public const int achievement_type = 1, newQuest_type = 2, error_type = 3;
+        public const int newQuest_type = 2, error_type = 3;
         public string message;
         public int whatType;
         internal int Age;
@@ -306,14 +305,14 @@ namespace StardewValley
             Villager(town, "Lewis", new(30, 10), Season.Spring, 7, false, "Good to see you out and about. The town needs young folk like you.#$e#Have you seen my lucky purple shorts? Never mind.",
                 "Ah, splendid!/24 724/Thank you./20 16/Hmm./66/Please, take this back./72/Thanks./");
             Game1.objectData.Clear();
-            foreach (var (id, name, category, price, description) in new[] {
-                         ("16", "Wild Horseradish", -81, 50, "A spicy root found in the spring."), ("18", "Daffodil", -81, 30, "A traditional spring flower."),
-                         ("20", "Leek", -81, 60, "A tasty relative of the onion."), ("22", "Dandelion", -81, 40, "Not the prettiest flower."),
-                         ("24", "Parsnip", -75, 35, "A spring tuber closely related to the carrot."), ("66", "Amethyst", -2, 100, "A purple variant of quartz."),
-                         ("72", "Diamond", -2, 750, "A rare and valuable gem."), ("128", "Pufferfish", -4, 200, "Inflates when threatened."),
-                         ("139", "Salmon", -4, 75, "Swims upstream to lay its eggs."), ("613", "Apple", -79, 100, "A crisp fruit."),
-                         ("724", "Maple Syrup", -27, 200, "A sweet syrup."), ("206", "Pizza", -7, 300, "It's popular for all the right reasons.") })
-                Game1.objectData[id] = new ObjectData { Name = name, DisplayName = name, Category = category, Price = price, Description = description };
+            foreach (var (id, name, category, description) in new[] {
+                         ("16", "Wild Horseradish", -81, "A spicy root found in the spring."), ("18", "Daffodil", -81, "A traditional spring flower."),
+                         ("20", "Leek", -81, "A tasty relative of the onion."), ("22", "Dandelion", -81, "Not the prettiest flower."),
+                         ("24", "Parsnip", -75, "A spring tuber closely related to the carrot."), ("66", "Amethyst", -2, "A purple variant of quartz."),
+                         ("72", "Diamond", -2, "A rare and valuable gem."), ("128", "Pufferfish", -4, "Inflates when threatened."),
+                         ("139", "Salmon", -4, "Swims upstream to lay its eggs."), ("613", "Apple", -79, "A crisp fruit."),
+                         ("724", "Maple Syrup", -27, "A sweet syrup."), ("206", "Pizza", -7, "It's popular for all the right reasons.") })
+                Game1.objectData[id] = new ObjectData { Name = name, DisplayName = name, Category = category, Description = description };
             LocalizedContentManager.Assets["Data/mail"] = () => new Dictionary<string, string> { ["Robin"] = "Hi @,^Come by the shop sometime.^   -Robin" };
             LocalizedContentManager.Assets["LooseSprites/textBox"] = () => Game1.staminaRect;
             LocalizedContentManager.Assets["Data/Festivals/spring13"] = () => new Dictionary<string, string> { ["name"] = "Egg Festival" };
