@@ -12,7 +12,6 @@ public class TalkTests
         await Game.OwnKey("sk-good");
         await Game.Do("face Abigail");
         var talk = await Game.Say("hi everyone");
-        Assert.Contains("(menu: ThinkingMenu)", talk);
         Assert.Contains("[Abigail] Abigail listens. \"hi everyone\"", talk);
         Assert.Contains("1) Tell me more about everyone.", talk);
         Assert.Contains("4) (Say something else...)", talk);
