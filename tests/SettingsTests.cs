@@ -9,7 +9,16 @@ public class SettingsTests
 {
     static string Setting(string name) => JsonNode.Parse(File.ReadAllText(Game.Config))![name]!.ToString();
 
-    static async Task<string> Screen() => await Game.Do("screen");
+    /// <summary>What is drawn, once it shows the text (10 s at most): answers from the service come when they come.</summary>
+    static async Task<string> Screen(string shows = "")
+    {
+        for (var i = 0; ; i++)
+        {
+            var screen = await Game.Do("screen");
+            if (Regex.IsMatch(screen, shows) || i == 60) return screen;
+            await Game.Do("wait 10");
+        }
+    }
 
     [Fact]
     public async Task SettingsOpenThreeWaysAndTheirPagesWork()
@@ -54,7 +63,7 @@ public class SettingsTests
         await Game.OwnKey("sk-good");
         await Game.Do("key F9", "wait 2");
         await Game.Click("Model");
-        var models = await Game.Do("wait 20", "screen");
+        var models = await Screen("stand-in-mini");
         Assert.Contains("stand-in-mini", models);
         await Game.Click("stand-in-mini");
         Assert.Equal("stand-in-mini", Setting("OwnModel"));
@@ -64,7 +73,7 @@ public class SettingsTests
         Assert.Equal("my-model", Setting("OwnModel"));
         await Game.Do("key Escape");
         await Game.Click("Test the connection");
-        Assert.Matches("All good: my-model answered in [0-9]+ ms", await Game.Do("wait 30", "screen"));
+        Assert.Matches("All good: my-model answered in [0-9]+ ms", await Screen("All good"));
 
         // Another provider clears the model; one that can't list shows its own catalogue.
         await Game.Click("Provider");
@@ -84,14 +93,13 @@ public class SettingsTests
         Game.Service.Balance = 7;
         await Game.Do("key F9", "wait 2");
         await Game.Click("Test the connection");
-        Assert.Matches("All good: [0-9]+ ms, 7 mushies", await Game.Do("wait 30", "screen"));
+        Assert.Matches("All good: [0-9]+ ms, 7 mushies", await Screen("All good"));
         await Game.Click("Model");
-        var catalogue = await Screen();
-        Assert.Contains("needs a plan", catalogue);
+        Assert.Contains("needs a plan", await Screen("needs a plan"));
         await Game.Click("Alritia Standard");
         Assert.Equal("alritia-standard", Setting("Model"));
         await Game.Click("player");
-        Assert.Contains("7 mushies", await Screen());
+        Assert.Contains("7 mushies", await Screen("7 mushies"));
 
         // With no browser to hand it to, the address shows: the service in use.
         var path = Environment.GetEnvironmentVariable("PATH")!;
@@ -111,7 +119,7 @@ public class SettingsTests
         await Game.SignIn();
         await Game.Do("alritia_stardew_signout", "key F9", "wait 2");
         await Game.Click("Sign in / sign up with Alritia");
-        var qr = await Game.Click("No browser on this device? Scan with your phone") + await Game.Do("wait 30", "screen");
+        var qr = await Game.Click("No browser on this device? Scan with your phone") + await Screen(@"\) [A-Z0-9]{6}\n");
         Assert.Contains("Waiting for you to sign in", qr);
         var code = Regex.Match(qr, @"\) ([A-Z0-9]{6})\n").Groups[1].Value;
         using var browser = new HttpClient();
@@ -121,7 +129,7 @@ public class SettingsTests
         // Closed while waiting: approving afterwards signs no one in.
         await Game.Do("key Escape", "alritia_stardew_signout", "key F9", "wait 2");
         await Game.Click("Sign in / sign up with Alritia");
-        qr = await Game.Click("No browser on this device? Scan with your phone") + await Game.Do("wait 30", "screen");
+        qr = await Game.Click("No browser on this device? Scan with your phone") + await Screen(@"\) [A-Z0-9]{6}\n");
         code = Regex.Match(qr, @"\) ([A-Z0-9]{6})\n").Groups[1].Value;
         await Game.Do("key Escape");
         await browser.PostAsync(Game.Service.Url + "/link", new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = code, ["decision"] = "allow" }));
@@ -150,7 +158,7 @@ public class SettingsTests
 
             await Game.Click("What they remember");
             await Game.Click("Abigail");
-            var memories = await Game.Do("wait 10", "screen");
+            var memories = await Screen("You: ");
             Assert.Contains("You: remember the blue shell", memories);
             Assert.Contains("You: (gave a gift)", memories);
             Assert.DoesNotContain("unsaved words", memories);
