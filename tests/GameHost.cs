@@ -88,7 +88,8 @@ static class Game
     /// <summary>The mod's settings: Alritia as the provider, signed in through the browser.</summary>
     public static async Task SignIn()
     {
-        // Signed out first, so the sign-in is fresh whatever an earlier test did to the tokens.
+        // Signed out first, so the sign-in is fresh whatever an earlier test did to the tokens or the wallet.
+        Service.Balance = 50;
         await Do("alritia_stardew_signout", "alritia_stardew_settings", "wait 2");
         await Click("Provider");
         await Click("Alritia");

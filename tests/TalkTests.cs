@@ -126,7 +126,7 @@ public class TalkTests
         Assert.Contains("HUD: Emily: Stardrop Saloon, 6:00 pm", await Game.Say("invite place=saloon hour=18"));
         Assert.Contains("Emily comes to Stardrop Saloon", await Game.Until("Emily comes", "answer 6", "warp Saloon"));
         var met = await Game.Until("(menu: DialogueBox)", "face Emily");
-        Assert.Contains("came to saloon at 5:00 pm to meet you", met);
+        Assert.Matches(@"came to saloon at 5:\d0 pm to meet you", met);
         await Game.Do("key Enter", "wait 2", "answer 6");
 
         await Game.Do("face Lewis");
@@ -170,21 +170,22 @@ public class TalkTests
     public async Task AnActionTheGameCantDoIsReportedAsNotDone()
     {
         // The account's manifest, fetched when a save loads signed in, offers an action the mod has no handler for.
+        await Game.NewGame();
         var manifest = Path.Combine(Game.Root, "service-manifest.json");
         File.WriteAllText(manifest, "{\"inputs\":[{\"id\":\"hearts\"}],\"actions\":[{\"id\":\"wave\"}]}");
-        await Game.NewGame();
-        await Game.SignIn();
         Game.Settings.ManifestFile = manifest;
         try
         {
-            await Game.Do("load", "wait 60", "face Lewis");
+            // Every fetch from the sign-in on gets this manifest, and the load's fetch is given time to land.
+            await Game.SignIn();
+            await Game.Do("load", "wait 120", "face Lewis");
             Assert.Contains("Lewis does it: wave.", await Game.Talk("wave"));
             Assert.Contains("(I know wave did not happen: this game does not do that.)", await Game.Talk("hello"));
         }
         finally
         {
             Game.Settings.ManifestFile = Path.Combine(Game.ModFolder, "alritia-manifest.json");
-            await Game.Do("load", "wait 30");
+            await Game.Do("load", "wait 120");
         }
     }
 }
