@@ -40,7 +40,6 @@ public class TalkTests
         await Game.SignIn();
         Game.Service.Balance = 0;
         Assert.Contains("[game] You're out of mushies on Alritia.", await Game.Until("[game]", "key Q", "type hi", "key Enter"));
-        Game.Service.Balance = 50;
         await Game.Do("key Enter");
         Game.Service.RevokeRefreshTokens();
         Game.Service.ExpireAccessTokens();
