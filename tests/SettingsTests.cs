@@ -108,7 +108,9 @@ public class SettingsTests
         finally { Environment.SetEnvironmentVariable("PATH", path); }
 
         await Game.Click("Sign out");
-        Assert.Contains("Sign in / sign up with Alritia", await Screen());
+        var signedOut = await Screen();
+        Assert.Contains("Sign in / sign up with Alritia", signedOut);
+        Assert.Contains("Signed out.", signedOut);
         await Game.Do("key Escape", "gmcm reset");
     }
 

@@ -59,6 +59,9 @@ public class TalkTests
             var after = await Game.Do("key Escape", "wait 150", "screen");
             Assert.DoesNotContain("[Lewis] Lewis listens", after);
             Assert.Contains("screen: no menu", after);
+            // The talk has ended: Lewis's own lines are back, and a line the game opens is left open.
+            Assert.Contains("[Lewis] Good to see you out and about", await Game.Do("key X", "wait 2"));
+            Assert.Contains(") Hello there", await Game.Do("key Enter", "key Enter", "speak Abigail Hello there", "wait 30", "screen"));
         }
         finally { Game.Settings.ThinkMilliseconds = 0; }
     }

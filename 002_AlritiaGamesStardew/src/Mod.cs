@@ -274,6 +274,9 @@ namespace Alritia.Games.Stardew
             }
             var thinking = new ThinkingMenu(npc);
             var exchange = new Exchange { Gift = gift };
+            // Esc while thinking ends the talk as Goodbye does, at once, so a talk started before
+            // the cancelled turn comes back is left alone.
+            thinking.Cancel.Token.Register(End);
             Game1.activeClickableMenu = thinking;
             // Read from the game on every turn, so a language change takes effect on the next
             // line.

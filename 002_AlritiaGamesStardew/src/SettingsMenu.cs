@@ -163,7 +163,7 @@ internal sealed class SettingsMenu : IClickableMenu
 				rows.Add(new Row { Label = me.Name ?? Talk.Text("Signed in", "已登录"), Value = me.Balance is { } bal ? Talk.Text($"{bal:0.#} mushies", $"{bal:0.#} 蘑菇币") : "……" });
 				rows.Add(new Row { Label = Talk.Text("Top up mushies", "充值蘑菇币"), Value = Talk.Text("open page", "去网页"), Link = true, Click = () => Browse(me.PlansUrl ?? _mod.Alritia.Origin + "/app/plans") });
 				rows.Add(new Row { Label = Talk.Text("Daily quests", "每日任务"), Value = Talk.Text("open page", "去网页"), Click = () => Browse(_mod.Alritia.Origin + "/app/quests") });
-				rows.Add(new Row { Label = Talk.Text("Sign out", "退出登录"), Warn = true, Click = () => { SignOut(); Go(Page.Main); } });
+				rows.Add(new Row { Label = Talk.Text("Sign out", "退出登录"), Warn = true, Click = () => { Go(Page.Main); SignOut(); } });
 				rows.Add(Back());
 				break;
 
