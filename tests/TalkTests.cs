@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace Tests;
@@ -113,8 +114,16 @@ public class TalkTests
         Assert.Contains("HUD: Emily didn't actually hand anything over.", await Game.Until("(menu: DialogueBox)", "answer 4", "type give_gold amount=50", "key Enter"));
         await Game.Do("key Enter", "wait 2", "answer 3");
 
+        // Through the account too; the next day, with four hearts in the save, she hands it over.
         await Game.SignIn();
         await Game.Do("face Emily");
+        Assert.Contains("HUD: Emily didn't actually hand anything over.", await Game.Say("give_gold amount=50"));
+        await Game.Do("answer 3", "sleep");
+        var save = Path.Combine(Game.Root, "Saves", "save.json");
+        var json = JsonNode.Parse(File.ReadAllText(save))!;
+        json["Friends"]!["Emily"]!["Points"] = 1000;
+        File.WriteAllText(save, json.ToJsonString());
+        await Game.Do("load", "face Emily");
         Assert.Contains("HUD: Emily gave you 50g", await Game.Say("give_gold amount=50"));
         Assert.Contains("550g", await Game.Do("answer 6", "status"));
     }

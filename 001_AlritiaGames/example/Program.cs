@@ -15,31 +15,40 @@ if (Option("--own-key") is { } key)
     options.OwnKey = new OwnKeyApi { Key = key, Url = Option("--own-url") ?? url + "/v1", Model = Option("--own-model") ?? "stand-in-chat" };
 using var client = new AlritiaClient(options);
 
-if (options.OwnKey == null)
+// A declined sign-in or a refused key is printed as the talk loop prints errors, and ends the example.
+try
 {
-    if (args.Contains("--qr"))
+    if (options.OwnKey == null)
     {
-        var link = await client.StartQrSignInAsync();
-        Console.WriteLine($"Scan the code or open {link.VerificationUri} and type {link.UserCode}  ({link.Url})");
-        for (var row = 0; row < link.Qr.Size; row += 2)
-            Console.WriteLine(string.Concat(Enumerable.Range(0, link.Qr.Size).Select(col =>
-                (link.Qr.IsDark(row, col), link.Qr.IsDark(row + 1, col)) switch { (true, true) => '█', (true, false) => '▀', (false, true) => '▄', _ => ' ' })));
-        await link.WaitAsync();
-    }
-    else await client.SignInWithBrowserAsync();
+        if (args.Contains("--qr"))
+        {
+            var link = await client.StartQrSignInAsync();
+            Console.WriteLine($"Scan the code or open {link.VerificationUri} and type {link.UserCode}  ({link.Url})");
+            for (var row = 0; row < link.Qr.Size; row += 2)
+                Console.WriteLine(string.Concat(Enumerable.Range(0, link.Qr.Size).Select(col =>
+                    (link.Qr.IsDark(row, col), link.Qr.IsDark(row + 1, col)) switch { (true, true) => '█', (true, false) => '▀', (false, true) => '▄', _ => ' ' })));
+            await link.WaitAsync();
+        }
+        else await client.SignInWithBrowserAsync();
 
-    var me = await client.GetAccountAsync();
-    Console.WriteLine($"Signed in as {me.Name} (@{me.Username}), plan {me.Plan}, {me.Balance} mushies.");
-    foreach (var m in await client.GetModelsAsync())
-        Console.WriteLine($"  model {m.Id}: {m.Name} [{m.Tier}]{(m.Available ? "" : " needs a plan")}{(m.IsDefault ? " (default)" : "")}");
-    foreach (var c in await client.GetCardsAsync())
-        Console.WriteLine($"  card {c.Id}: {c.Name}, {c.Description}");
+        var me = await client.GetAccountAsync();
+        Console.WriteLine($"Signed in as {me.Name} (@{me.Username}), plan {me.Plan}, {me.Balance} mushies.");
+        foreach (var m in await client.GetModelsAsync())
+            Console.WriteLine($"  model {m.Id}: {m.Name} [{m.Tier}]{(m.Available ? "" : " needs a plan")}{(m.IsDefault ? " (default)" : "")}");
+        foreach (var c in await client.GetCardsAsync())
+            Console.WriteLine($"  card {c.Id}: {c.Name}, {c.Description}");
+    }
+    else
+    {
+        options.Manifest = JsonValue.Parse("{\"actions\":[{\"id\":\"give_gold\",\"params\":{\"amount\":{\"type\":\"number\",\"min\":1,\"max\":100}}}],"
+            + "\"outputs\":[{\"id\":\"friendship_delta\",\"type\":\"number\",\"min\":-20,\"max\":20}]}");
+        foreach (var id in await options.OwnKey.ListModelsAsync()) Console.WriteLine("  own model " + id);
+    }
 }
-else
+catch (AlritiaException e)
 {
-    options.Manifest = JsonValue.Parse("{\"actions\":[{\"id\":\"give_gold\",\"params\":{\"amount\":{\"type\":\"number\",\"min\":1,\"max\":100}}}],"
-        + "\"outputs\":[{\"id\":\"friendship_delta\",\"type\":\"number\",\"min\":-20,\"max\":20}]}");
-    foreach (var id in await options.OwnKey.ListModelsAsync()) Console.WriteLine("  own model " + id);
+    Console.WriteLine($"! {e.Message} ({e.Code})");
+    return;
 }
 
 var card = Option("--inline") is { } name

@@ -29,7 +29,7 @@ public sealed class Service : IAsyncDisposable
 {
     sealed class Grant { public string Challenge, Redirect; }
     sealed class Link { public string PollToken, UserCode, AuthorizeUrl, Status = "pending", Code; public DateTime Expires, LastPoll; }
-    sealed class Stored { public string Id, Prev, Character, Conversation, Period, User, Text; public DateTime At; }
+    sealed class Stored { public string Id, Prev, Character, Conversation, Period, User, Text, Action; public DateTime At; }
 
     readonly ServiceSettings _settings;
     readonly WebApplication _app;
@@ -247,6 +247,7 @@ public sealed class Service : IAsyncDisposable
             await Task.Delay(_settings.ThinkMilliseconds);
             var ownKey = ctx.Request.Headers["X-Own-Key"].ToString();
             var own = request["ownKey"].Type == JsonValue.Kind.Object;
+            if (own && _settings.KeysWithoutCredit.Contains(ownKey)) return Error(403, "own_key_no_credit", "This API key has no credit left with its provider.");
             if (own && !_settings.OwnKeys.Contains(ownKey)) return Error(403, "own_key_rejected", "The provider refused this API key.");
             double? balance = null;
             if (!own)
@@ -386,13 +387,15 @@ public sealed class Service : IAsyncDisposable
         var reply = Reply(name, said, offered);
         foreach (var r in request["results"]) reply.Text += Result(r["action"].AsString(), r["applied"].AsBool(), r["note"].AsString());
         if (request["language"].AsString("English") != "English") reply.Text = "(" + request["language"].AsString() + ") " + reply.Text;
-        if (reply.Action != null) Check(reply.Action, manifest, request);
-        if (reply.Action != null && reply.Action["status"].AsString() != "accepted") reply.Choices = JsonValue.NewArray();
+        var conversation = request["conversation"].AsString(null) ?? "c_" + Token(9);
+        if (reply.Action != null) Check(reply.Action, manifest, request, conversation);
+        var accepted = reply.Action?["status"].AsString() == "accepted";
+        if (reply.Action != null && !accepted) reply.Choices = JsonValue.NewArray();
 
         var id = "t_" + Token(9);
-        var conversation = request["conversation"].AsString(null) ?? "c_" + Token(9);
         _turns[id] = new Stored { Id = id, Prev = request["memory"]["head"].AsString(null), Character = request["character"].AsString(),
-            Conversation = conversation, Period = request["period"].AsString(""), User = said, Text = reply.Text, At = DateTime.UtcNow };
+            Conversation = conversation, Period = request["period"].AsString(""), User = said, Text = reply.Text, At = DateTime.UtcNow,
+            Action = accepted ? reply.Action["id"].AsString() : null };
         var model = own ? request["ownKey"]["model"].AsString("") : request["model"].AsString("alritia-mini");
         var alritia = JsonValue.NewObject().Set("cost", own ? 0 : 1).Set("ownKey", own);
         if (balance != null) alritia.Set("balance", balance.Value);
@@ -402,15 +405,23 @@ public sealed class Service : IAsyncDisposable
             .Set("model", model).Set("alritia", alritia);
     }
 
-    /// <summary>Accepts the action when the turn offers it and its params keep to the offer and the manifest.</summary>
-    static void Check(JsonValue action, JsonValue manifest, JsonValue request)
+    /// <summary>Accepts the action when the turn offers it, the manifest's conditions hold on the turn's inputs, it is
+    /// within its limits over the turns kept, and its params keep to the offer and the manifest.</summary>
+    void Check(JsonValue action, JsonValue manifest, JsonValue request, string conversation)
     {
         var id = action["id"].AsString();
         var spec = manifest["actions"].FirstOrDefault(a => a["id"].AsString() == id);
         var offer = request["allow"].Type != JsonValue.Kind.Array ? JsonValue.NewObject()
             : request["allow"].FirstOrDefault(a => a.AsString() == id || a["id"].AsString() == id);
         string reason = spec == null ? "not an action of this game" : request["blocked"].Has(id) ? request["blocked"][id].AsString("")
-            : offer == null ? "not possible right now" : null;
+            : offer == null ? "not possible right now" : Unmet(spec["when"], request["inputs"]);
+        int Done(Func<Stored, bool> within) =>
+            _turns.Values.Count(t => t.Character == request["character"].AsString() && t.Action == id && within(t));
+        var limits = (spec ?? JsonValue.Null)["limits"];
+        if (reason == null && limits["perPeriod"].Type == JsonValue.Kind.Number
+            && Done(t => t.Period == request["period"].AsString("")) >= limits["perPeriod"].AsNumber()) reason = "you already did this today";
+        if (reason == null && limits["perConversation"].Type == JsonValue.Kind.Number
+            && Done(t => t.Conversation == conversation) >= limits["perConversation"].AsNumber()) reason = "you already did this in this conversation";
         foreach (var p in (spec ?? JsonValue.Null)["params"].Keys)
         {
             if (reason != null) break;
@@ -426,6 +437,23 @@ public sealed class Service : IAsyncDisposable
         }
         action.Set("status", reason == null ? "accepted" : "rejected");
         if (reason != null) action.Set("code", "not_allowed").Set("reason", reason);
+    }
+
+    /// <summary>The reason of the first condition the inputs don't meet; a missing input meets none.</summary>
+    static string Unmet(JsonValue when, JsonValue inputs)
+    {
+        foreach (var c in when)
+        {
+            var v = inputs[c["input"].AsString("")];
+            var number = v.Type == JsonValue.Kind.Number;
+            if (v.IsNull
+                || c["min"].Type == JsonValue.Kind.Number && !(number && v.AsNumber() >= c["min"].AsNumber())
+                || c["max"].Type == JsonValue.Kind.Number && !(number && v.AsNumber() <= c["max"].AsNumber())
+                || !c["is"].IsNull && c["is"].ToString() != v.ToString()
+                || c["in"].Type == JsonValue.Kind.Array && !(v.Type == JsonValue.Kind.String && c["in"].Any(x => x.AsString() == v.AsString())))
+                return c["reason"].AsString(null) ?? "needs " + c["input"].AsString();
+        }
+        return null;
     }
 
     static JsonValue Clamp(JsonValue outputs, JsonValue manifest)
