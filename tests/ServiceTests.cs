@@ -20,7 +20,8 @@ public sealed class ServiceTests : IAsyncLifetime
         File.WriteAllText(_manifest, "{\"inputs\":[{\"id\":\"hearts\"}],\"actions\":[" +
             "{\"id\":\"give_gold\",\"params\":{\"amount\":{\"type\":\"number\",\"min\":1,\"max\":100}},\"limits\":{\"perPeriod\":1}}," +
             "{\"id\":\"invite\",\"params\":{\"place\":{\"type\":\"string\"}},\"when\":[{\"input\":\"hearts\",\"min\":2,\"reason\":\"not close enough\"}]}," +
-            "{\"id\":\"give_item\",\"params\":{\"item\":{\"type\":\"string\"}}}]," +
+            "{\"id\":\"give_item\",\"params\":{\"item\":{\"type\":\"string\"}}}," +
+            "{\"id\":\"place_bet\",\"params\":{\"stake\":{\"type\":\"number\",\"enum\":[5,10]}}}]," +
             "\"outputs\":[{\"id\":\"friendship_delta\",\"type\":\"number\",\"min\":-20,\"max\":20}]}");
         _service = await Service.StartAsync(new ServiceSettings { OwnKeys = new[] { "sk-good" }, KeysWithoutCredit = new[] { "sk-broke" }, ManifestFile = _manifest, AccessSeconds = 3600 });
     }
@@ -161,12 +162,14 @@ public sealed class ServiceTests : IAsyncLifetime
         Assert.Equal("nothing in hand", (await Ask("give_item item=Salmon")).Reason);
         Assert.Equal("not close enough", (await Ask("invite place=Saloon")).Reason);
         Assert.Equal("not an action of this game", (await Ask("unknown_thing")).Reason);
+        Assert.Equal("stake must be one of the game's choices", (await Ask("place_bet stake=7")).Reason);
+        Assert.True((await Ask("place_bet stake=10")).Accepted);
         var granted = await marnie.SayAsync("give_gold amount=5 friendship_delta=90", hearts, null, "y1-spring-1");
         Assert.True(granted.Action!.Accepted);
         Assert.True(granted.OwnKey);
         Assert.Equal(20, granted.Outputs["friendship_delta"].AsNumber());
         Assert.Equal("you already did this today", (await Ask("give_gold amount=5")).Reason);
-        Assert.Equal(8, client.LocalMemory.For("marnie").Count);
+        Assert.Equal(10, client.LocalMemory.For("marnie").Count);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Alritia.Games {
@@ -43,7 +44,7 @@ namespace Alritia.Games {
             if (string.IsNullOrEmpty(saved) || !JsonValue.TryParse(saved, out var a)) return;
             foreach (var e in a) _entries.Add(new Entry { Character = e["c"].AsString(null), Conversation = e["v"].AsString(null),
                 Period = e["p"].AsString(null), User = e["u"].AsString(null), Reply = e["r"].AsString(null), Action = e["a"].AsString(null),
-                Accepted = e["ok"].AsBool(false), At = DateTime.TryParse(e["t"].AsString(null), out var t) ? t : default(DateTime) });
+                Accepted = e["ok"].AsBool(false), At = DateTime.TryParse(e["t"].AsString(null), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var t) ? t : default(DateTime) });
         } }
 
         internal void Add(string character, string conversation, string period, string user, string reply, string action, bool accepted) {
@@ -249,8 +250,9 @@ namespace Alritia.Games {
             foreach (var p in spec["params"].Keys) {
                 var lim = spec["params"][p]; var v = prm[p];
                 if (v.IsNull) continue;
-                // enum is checked whatever the value's type; min and max apply only to numbers.
-                if (lim["enum"].Type == JsonValue.Kind.Array && !lim["enum"].Any(e => e.AsString(null) == v.AsString(null))) return p + " must be one of the game's choices";
+                // enum is checked whatever the value's type, by JSON text as "is" is; min and max
+                // apply only to numbers.
+                if (lim["enum"].Type == JsonValue.Kind.Array && !lim["enum"].Any(e => e.ToString() == v.ToString())) return p + " must be one of the game's choices";
                 if (v.Type == JsonValue.Kind.Number) {
                     if (lim["min"].Type == JsonValue.Kind.Number && v.AsNumber(0) < lim["min"].AsNumber(0)) return p + " is below what the game allows";
                     if (lim["max"].Type == JsonValue.Kind.Number && v.AsNumber(0) > lim["max"].AsNumber(0)) return p + " is above what the game allows";

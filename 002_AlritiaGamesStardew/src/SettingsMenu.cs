@@ -417,11 +417,11 @@ internal sealed class SettingsMenu : IClickableMenu
 		Go(Page.Memories);
 		// The memories load off the game thread. Until the load sets _memories or _memoryError,
 		// the page shows "Remembering...". Both paths take the lowercased name and at most 40
-		// entries.
+		// entries. A load that ends after another villager's page opened is dropped.
 		Task.Run(async () =>
 		{
-			try { _memories = _mod.OwnKeyHere ? _mod.Alritia.LocalMemory.For(npc.Name.ToLowerInvariant(), 40) : await _mod.Alritia.GetMemoriesAsync(npc.Name.ToLowerInvariant(), 40); }
-			catch (Exception ex) { _memoryError = ex.Message; }
+			try { var memories = _mod.OwnKeyHere ? _mod.Alritia.LocalMemory.For(npc.Name.ToLowerInvariant(), 40) : await _mod.Alritia.GetMemoriesAsync(npc.Name.ToLowerInvariant(), 40); if (_who == npc) _memories = memories; }
+			catch (Exception ex) { if (_who == npc) _memoryError = ex.Message; }
 		});
 	}
 

@@ -66,7 +66,7 @@ internal sealed class TextInputMenu : IClickableMenu
 
     public override void receiveKeyPress(Keys key)
     {
-        if (key == Keys.Escape)
+        if (key == Keys.Escape && !_sent)
         {
             _sent = true; // 别让文本框的回车再补一次
             Game1.keyboardDispatcher.Subscriber = null;

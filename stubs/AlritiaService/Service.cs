@@ -429,7 +429,7 @@ public sealed class Service : IAsyncDisposable
             if (v.IsNull) continue;
             foreach (var lim in new[] { spec["params"][p], offer!["params"][p] })
             {
-                if (lim["enum"].Type == JsonValue.Kind.Array && !lim["enum"].Any(e => e.AsString() == v.AsString())) reason = p + " must be one of the game's choices";
+                if (lim["enum"].Type == JsonValue.Kind.Array && !lim["enum"].Any(e => e.ToString() == v.ToString())) reason = p + " must be one of the game's choices";
                 else if (lim["min"].Type == JsonValue.Kind.Number && v.AsNumber() < lim["min"].AsNumber()) reason = p + " is below what the game allows";
                 else if (lim["max"].Type == JsonValue.Kind.Number && v.AsNumber() > lim["max"].AsNumber()) reason = p + " is above what the game allows";
                 if (reason != null) break;
