@@ -250,8 +250,8 @@ namespace Alritia.Games {
             foreach (var p in spec["params"].Keys) {
                 var lim = spec["params"][p]; var v = prm[p];
                 if (v.IsNull) continue;
-                // enum is checked whatever the value's type, by JSON text as "is" is; min and max
-                // apply only to numbers.
+                // enum is checked whatever the value's type, comparing JSON text like "is"; min and
+                // max apply only to numbers.
                 if (lim["enum"].Type == JsonValue.Kind.Array && !lim["enum"].Any(e => e.ToString() == v.ToString())) return p + " must be one of the game's choices";
                 if (v.Type == JsonValue.Kind.Number) {
                     if (lim["min"].Type == JsonValue.Kind.Number && v.AsNumber(0) < lim["min"].AsNumber(0)) return p + " is below what the game allows";
