@@ -24,7 +24,7 @@ namespace Alritia.Games {
         public JsonValue? World { get; }
         CardRef(string? hubId, JsonValue? world) { HubId = hubId; World = world; }
 
-        /// <summary>A character on Alritia's hub, by id (see <see cref="AlritiaClient.CardsAsync"/>).</summary>
+        /// <summary>A character on Alritia's hub, by id (see <see cref="AlritiaClient.GetCardsAsync"/>).</summary>
         public static CardRef Hub(string id) => new CardRef(id ?? throw new ArgumentNullException(nameof(id)), null);
         /// <summary>A character the game brings itself, in Alritia's card format.</summary>
         public static CardRef Inline(JsonValue world) => new CardRef(null, world ?? throw new ArgumentNullException(nameof(world)));

@@ -23,7 +23,7 @@ namespace Alritia.Games
     /// </summary>
     public sealed class AlritiaClient : IDisposable
     {
-        /// <summary>The bridge's own version, sent with every request.</summary>
+        /// <summary>The library's own version, sent with every request.</summary>
         public const string Version = "0.1.0";
 
         /// <summary>Ports the loopback redirect may bind, in order.</summary>
@@ -383,10 +383,10 @@ namespace Alritia.Games
                         ["resource"]      = Api,
                     }).ConfigureAwait(false);
                 }
-                catch (AlritiaException ye) when (ye.Status == 400 || ye.Status == 401)
+                catch (AlritiaException e) when (e.Status == 400 || e.Status == 401)
                 {
                     ForgetSignIn();    // a bad refresh token is a lost sign-in, not a transient error
-                    throw new AlritiaException("Sign in with Alritia again.", 401, "invalid_token", ye);
+                    throw new AlritiaException("Sign in with Alritia again.", 401, "invalid_token", e);
                 }
                 Keep(tokens);
                 return _access;

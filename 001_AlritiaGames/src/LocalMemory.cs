@@ -201,14 +201,14 @@ namespace Alritia.Games {
                 foreach (var c in parsed?["choices"] ?? JsonValue.NewArray()) {
                     var s = c.AsString(null); if (s != null && choices.Count < nChoices) choices.Add(new JsonValue(s));
                 }
-            var id2 = Guid.NewGuid().ToString("N");
+            var turnId = Guid.NewGuid().ToString("N");
             // A null period is stored as "" to match the limit lookups. Only an accepted action
             // counts toward later limits.
             client.LocalMemory.Add(character.Id, conversation, period ?? "", text, said, action.IsNull ? null : action["id"].AsString(null), action["status"].AsString(null) == "accepted");
             // Shaped like a server answer so that Turn.FromJson reads both the same way. Cost is 0
             // and ownKey is true.
             return Turn.FromJson(JsonValue.NewObject()
-                .Set("id", id2).Set("character", character.Id).Set("conversation", conversation).Set("text", said)
+                .Set("id", turnId).Set("character", character.Id).Set("conversation", conversation).Set("text", said)
                 .Set("choices", choices).Set("outputs", outputs).Set("action", action)
                 .Set("model", api.Model).Set("alritia", JsonValue.NewObject().Set("cost", 0d).Set("ownKey", true)));
         }

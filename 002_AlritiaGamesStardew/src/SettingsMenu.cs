@@ -111,7 +111,7 @@ internal sealed class SettingsMenu : IClickableMenu
 
 				// No key for a provider that needs one: offer to switch to Alritia instead.
 				if (provider is not null && string.IsNullOrWhiteSpace(cfg.ApiKey) && provider.Id != "Ollama")
-					rows.Add(new Row { Primary = true, Label = Talk.Text("No API key? Play free with Alritia", "没有 API Key？点这里免费玩"), Note = Talk.Text("Sign in once in the browser: free mushies every month", "改用 Alritia：浏览器里登录一下就能聊，每月有免费额度"), Click = Cure });
+					rows.Add(new Row { Primary = true, Label = Talk.Text("No API key? Play free with Alritia", "没有 API Key？点这里免费玩"), Note = Talk.Text("Sign in once in the browser: free mushies every month", "改用 Alritia：浏览器里登录一下就能聊，每月有免费额度"), Click = SwitchToAlritia });
 
 				rows.Add(new Row { Header = true, Label = Talk.Text("Connection", "接入") });
 				rows.Add(new Row { Label = Talk.Text("Provider", "服务商"), Value = provider?.Label ?? "Alritia", Arrow = true, Click = () => Go(Page.Sources) });
@@ -543,7 +543,7 @@ internal sealed class SettingsMenu : IClickableMenu
 	}
 
 	/// <summary>Switch back to Alritia, signing in first if needed.</summary>
-	private void Cure()
+	private void SwitchToAlritia()
 	{
 		_mod.Config.Provider = "Alritia";
 		_mod.ApplyProvider();
@@ -738,13 +738,13 @@ internal sealed class SettingsMenu : IClickableMenu
 		int y = yPositionOnScreen + 56;
 		int mx = Game1.getMouseX(), my = Game1.getMouseY();
 
-		(string? prose, string? said) = Prose();
-		if (prose is not null)
+		(string? heading, string? body) = Prose();
+		if (heading is not null)
 		{
-			Utility.drawTextWithShadow(b, Game1.parseText(prose, Game1.dialogueFont, right - left), Game1.dialogueFont, new Vector2(left, y), Game1.textColor);
-			y += (int)Game1.dialogueFont.MeasureString(Game1.parseText(prose, Game1.dialogueFont, right - left)).Y + 20;
+			Utility.drawTextWithShadow(b, Game1.parseText(heading, Game1.dialogueFont, right - left), Game1.dialogueFont, new Vector2(left, y), Game1.textColor);
+			y += (int)Game1.dialogueFont.MeasureString(Game1.parseText(heading, Game1.dialogueFont, right - left)).Y + 20;
 
-			string text = Game1.parseText(said ?? "", Game1.smallFont, right - left);
+			string text = Game1.parseText(body ?? "", Game1.smallFont, right - left);
 			Utility.drawTextWithShadow(b, text, Game1.smallFont, new Vector2(left, y), Game1.textColor);
 			y += (int)Game1.smallFont.MeasureString(text).Y + 30;
 

@@ -285,11 +285,11 @@ namespace Alritia.Games.Stardew
             // HashSet.Add returns false for a villager already talked to, so _first is true only
             // on the first turn with that villager since the last NewDay.
             _first = _talkedToday.Add(npc.Name);
-            IEnumerable<object> tools = _mod.AllowFor(npc, out var ships);
+            IEnumerable<object> allow = _mod.AllowFor(npc, out var blocked);
             // Both the streamed line and the completion run off the game thread, so each is handed
             // to Post before touching menus. The continuation uses the default scheduler so it
             // never waits on a captured context.
-            character.SayAsync(text, Inputs(npc), tools, Period(), null, thinking.Cancel.Token, ships, line =>
+            character.SayAsync(text, Inputs(npc), allow, Period(), null, thinking.Cancel.Token, blocked, line =>
                 _mod.Post(() => ShowLine(npc, thinking, exchange, line)))
                 .ContinueWith(t => _mod.Post(() => Answered(npc, character, thinking, exchange, t)),
                     TaskScheduler.Default);

@@ -35,8 +35,8 @@ public sealed class Valley
     // Inputs and actions a mod registers by id.
     internal readonly Dictionary<string, Func<NPC, object?>> Inputs = new();
     internal readonly Dictionary<string, Action<ActionContext>> Actions = new();
-    // Your own rules: which of the NPC's chapters may be used here, and why certain
-    // chapters are out right now.
+    // Your own rules: which of the NPC's actions may be used here, and why certain
+    // actions are out right now.
     public Func<NPC, IEnumerable<object>?>? Allow { get; set; }
     public Func<NPC, Dictionary<string, string>?>? Blocked { get; set; }
     internal Packs ContentPacks { get; private set; }
@@ -55,9 +55,9 @@ public sealed class Valley
 
     internal IEnumerable<object>? AllowFor(NPC npc, out Dictionary<string, string>? blocked)
     {
-        var chapters = ContentPacks.Allow(npc, Allow?.Invoke(npc), out var packBlocked);
+        var allowed = ContentPacks.Allow(npc, Allow?.Invoke(npc), out var packBlocked);
         var mod = Blocked?.Invoke(npc);
-        // Where the mod and a content pack both give a reason for the same chapter, the mod's
+        // Where the mod and a content pack both give a reason for the same action, the mod's
         // reason is kept. For example, mod {a:x} and pack {a:y, b:z} give {a:x, b:z}. Copying
         // first leaves the mod's own dictionary unchanged.
         if (mod is null) blocked = packBlocked;
@@ -67,7 +67,7 @@ public sealed class Valley
             if (packBlocked is not null)
                 foreach (var pair in packBlocked) blocked.TryAdd(pair.Key, pair.Value);
         }
-        return chapters;
+        return allowed;
     }
 
     public static Valley Start(Mod mod, ValleyOptions options) => new(mod, options);
@@ -299,15 +299,15 @@ public sealed class Valley
     private void Hint()
     {
         var npc = Config.ShowHint && Context.IsPlayerFree && !Game1.eventUp ? Talk.FacingVillager() : null;
-        // Only a change of faced villager shows the hint, not every check. _point updates even
+        // Only a change of faced villager shows the hint, not every check. _faced updates even
         // when the hint is skipped, so that villager gets no retry until the player faces someone
         // else.
-        if (ReferenceEquals(npc, _point)) return;
-        _point = npc;
+        if (ReferenceEquals(npc, _faced)) return;
+        _faced = npc;
         if (npc is null || Helper.Reflection.GetField<int>(npc, "textAboveHeadTimer").GetValue() > 0) return;
         npc.showTextAboveHead(Talk.Text($"{Config.TalkKey}: talk", $"按 {Config.TalkKey} 聊天"), duration: 2500);
     }
-    private NPC? _point;
+    private NPC? _faced;
 
     // Whether the player's own provider key answers instead of the account.
     internal bool OwnKey => Alritia.Options.OwnKey is not null;
