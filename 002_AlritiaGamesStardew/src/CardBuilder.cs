@@ -119,7 +119,7 @@ namespace Alritia.Games.Stardew
         /// Every entry is always sent, with no keywords or conditions.
         /// </summary>
         static JsonValue Entry(string id, string name, string content, int position) => JsonValue.NewObject()
-            .Set("id", id).Set("name", name).Set("content", content).Set("role", "character").Set("position", (double)position)
+            .Set("id", id).Set("name", name).Set("content", content).Set("role", "character").Set("position", position)
             .Set("alwaysSend", true)
             .Set("keywords", JsonValue.NewArray()).Set("conditions", JsonValue.NewArray())
             .Set("conditionLogic", "all").Set("enabled", true).Set("section", "system-presets");

@@ -125,7 +125,7 @@ internal sealed class Packs
     private static JsonValue Entry(string id, string name, string content, int position) =>
         JsonValue.NewObject()
             .Set("id", id).Set("name", name).Set("content", content)
-            .Set("role", "character").Set("position", (double)position)
+            .Set("role", "character").Set("position", position)
             .Set("alwaysSend", true).Set("keywords", JsonValue.NewArray())
             .Set("conditions", JsonValue.NewArray()).Set("conditionLogic", "all")
             .Set("enabled", true).Set("section", "system-presets");

@@ -59,9 +59,9 @@ internal sealed class SettingsMenu : IClickableMenu
 	/// </summary>
 	private SettingsMenu(Valley mod, Page start = Page.Main)
 		: base(
-			Game1.uiViewport.Width / 2 - 550,
-			Game1.uiViewport.Height / 2 - 520 + 30,
-			1100, 1040, showUpperRightCloseButton: true)
+			Game1.uiViewport.Width / 2 - W / 2,
+			Game1.uiViewport.Height / 2 - H / 2 + 30,
+			W, H, showUpperRightCloseButton: true)
 	{
 		_mod = mod;
 		_page = start;
@@ -340,9 +340,9 @@ internal sealed class SettingsMenu : IClickableMenu
 
 			case Page.Memories:
 				// Paged rather than scrolled, four memories a page; the text itself is drawn as prose.
-				if (_memories is { Count: > 4 })
+				if (_memories is { Count: > Per })
 				{
-					int pages = (_memories.Count + 4 - 1) / 4;
+					int pages = (_memories.Count + Per - 1) / Per;
 					rows.Add(new Row { Label = Talk.Text($"Earlier ({_pageIndex + 1}/{pages})", $"更早的（{_pageIndex + 1}/{pages}）"), Arrow = true, Click = () => _pageIndex = (_pageIndex + 1) % pages });
 				}
 				rows.Add(Back(Page.People));
@@ -435,9 +435,8 @@ internal sealed class SettingsMenu : IClickableMenu
 			return Talk.Text($"You two haven't talked yet in this save. Press {_mod.Config.TalkKey} next to them.", $"这个存档里你们还没聊过。走到 TA 面前按 {_mod.Config.TalkKey}。");
 
 		var sb = new System.Text.StringBuilder();
-		// Pages here step by Per, while Rows counts memory pages with a literal 4. Both must stay
-		// equal, or the "Earlier (n/m)" label and the shown slice disagree. For example, with 9
-		// memories, page index 1 shows memories 5 to 8 of 3 pages.
+		// Pages here step by Per, as Rows counts them for the "Earlier (n/m)" label. For example,
+		// with 9 memories, page index 1 shows memories 5 to 8 of 3 pages.
 		foreach (var m in _memories.Skip(_pageIndex * Per).Take(Per))
 		{
 			sb.Append(Day(m.Period)).Append('\n');
@@ -585,10 +584,9 @@ internal sealed class SettingsMenu : IClickableMenu
 
 	private void SignIn()
 	{
-		var me = this;
 		// The callback restores this same menu instance, so the player comes back to the page they
 		// left. The account is refreshed with true after signing in.
-		Game1.activeClickableMenu = new SignInMenu(_mod, () => { _mod.Account.Refresh(true); Game1.activeClickableMenu = me; });
+		Game1.activeClickableMenu = new SignInMenu(_mod, () => { _mod.Account.Refresh(true); Game1.activeClickableMenu = this; });
 	}
 
 	private void SignOut()

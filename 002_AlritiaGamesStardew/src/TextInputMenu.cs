@@ -24,7 +24,7 @@ internal sealed class TextInputMenu : IClickableMenu
     /// above the bottom edge.
     /// </summary>
     public TextInputMenu(string villager, Action<string> done, Action? gift = null)
-        : base((int)Game1.uiViewport.Width / 2 - 520, (int)Game1.uiViewport.Height - 300, 1040, 220, showUpperRightCloseButton: false)
+        : base(Game1.uiViewport.Width / 2 - 520, Game1.uiViewport.Height - 300, 1040, 220, showUpperRightCloseButton: false)
     {
         _title = Talk.Text($"Say to {villager}:", $"对{villager}说：");
         _done = done;

@@ -15,7 +15,7 @@ internal sealed class ThinkingMenu : IClickableMenu
     public CancellationTokenSource Cancel { get; } = new();
 
     public ThinkingMenu(NPC npc)
-        : base((int)Game1.uiViewport.Width / 2 - 360, (int)Game1.uiViewport.Height - 260, 720, 160, showUpperRightCloseButton: false)
+        : base(Game1.uiViewport.Width / 2 - 360, Game1.uiViewport.Height - 260, 720, 160, showUpperRightCloseButton: false)
     {
         _npc = npc;
     }

@@ -223,7 +223,7 @@ public sealed class Valley
     {
         // Entries without a string id are dropped, and duplicate ids collapse into one.
         if (Manifest is not { } manifest || manifest["inputs"].Type != JsonValue.Kind.Array) return null;
-        return new HashSet<string>(((IEnumerable<JsonValue>)manifest["inputs"])
+        return new HashSet<string>(manifest["inputs"]
             .Select(field => field["id"].AsString())
             .Where(id => id != null)!);
     }
